@@ -1,0 +1,10 @@
+namespace Core.Connections.Communications
+{
+    public enum ReceiveProcessStatus
+    {
+        Unknown,
+        Success,
+        TimeoutElapsed,
+        Cancelled
+    }
+}
