@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -6,7 +7,8 @@ namespace Core.Tests;
 
 /// <summary>
 /// Plays a device on 127.0.0.1: accepts each connection and hands its stream to the test's
-/// handler on a thread of its own, so a busy thread pool cannot hold the device back.
+/// handler on a thread of its own, so a busy thread pool cannot hold the device back. Dispose
+/// stops the device: it closes the listener and every connection.
 /// </summary>
 public sealed class TcpPeer : IDisposable
 {
@@ -21,6 +23,10 @@ public sealed class TcpPeer : IDisposable
 	public void Dispose()
 	{
 		m_listener.Stop();
+		foreach (var client in m_clients)
+		{
+			client.Dispose();
+		}
 	}
 	/// <summary>
 	/// Reads what has arrived as ASCII; empty when the other side has closed.
@@ -42,6 +48,7 @@ public sealed class TcpPeer : IDisposable
 			while (true)
 			{
 				var client = m_listener.AcceptTcpClient();
+				m_clients.Add(client);
 				new Thread(() =>
 				{
 					using (client)
@@ -63,5 +70,6 @@ public sealed class TcpPeer : IDisposable
 			// The listener was stopped.
 		}
 	}
+	private readonly ConcurrentBag<TcpClient> m_clients = new();
 	private readonly TcpListener m_listener;
 }

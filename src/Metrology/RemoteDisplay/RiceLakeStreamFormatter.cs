@@ -50,7 +50,7 @@ public sealed class RiceLakeStreamFormatter : IStreamFormatter
 		}
 		else
 		{
-			builder.Append("  OVERFL");
+			builder.Append(" OVERFL");
 		}
 	}
 	private static void AddStatusField(Snapshot snapshot, StringBuilder builder)

@@ -1,0 +1,6 @@
+namespace Core.Licensing;
+
+public interface ILicenseManager
+{
+	bool IsTrialMode();
+}

@@ -1,0 +1,7 @@
+namespace Core.Metrology.Data;
+
+public enum Mode
+{
+	Gross,
+	Net
+}

@@ -1,0 +1,10 @@
+namespace Core.Metrology.Devices;
+
+public interface IIndicatorDevice
+{
+	event EventHandler<IndicatorDeviceFailureEventArgs>? DeviceFailure;
+	void Open();
+	void Close();
+	Task RequestWeightAsync();
+	void ZeroScale(int scaleId);
+}

@@ -1,0 +1,6 @@
+namespace Core.Metrology.Engine;
+
+public interface IPeriodicFactory
+{
+	IPeriodic Create(TimeSpan period);
+}

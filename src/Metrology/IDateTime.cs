@@ -1,0 +1,6 @@
+namespace Core.Metrology;
+
+public interface IDateTime
+{
+	DateTime Now { get; }
+}

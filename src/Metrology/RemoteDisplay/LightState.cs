@@ -1,0 +1,8 @@
+namespace Core.Metrology.RemoteDisplay;
+
+public enum LightState
+{
+	Off,
+	Red,
+	Green
+}

@@ -1,0 +1,6 @@
+namespace Core.Metrology;
+
+public class SystemDateTime : IDateTime
+{
+	public DateTime Now => DateTime.Now;
+}
