@@ -1,13 +1,10 @@
 namespace Core.Hubs;
 
-public class SnapshotMessage
+/// <summary>
+/// The scale's status with its status text and whether it can be used for a weighment.
+/// </summary>
+public class SnapshotMessage : ScaleStatusMessage
 {
-	public int IndicatorId { get; set; }
-	public int ScaleId { get; set; }
-	public string ScaleName { get; set; } = string.Empty;
-	public bool Valid { get; set; }
-	public string Weight { get; set; } = string.Empty;
-	public string Units { get; set; } = string.Empty;
 	public string StatusText { get; set; } = string.Empty;
 	public bool CanUseForWeighment { get; set; }
 }
