@@ -29,9 +29,8 @@ public class ProgramTests
 	[Fact]
 	public async Task AStaleSnapshotGoesOutInvalidToTheHubAndTheDisplay()
 	{
-		var commands = new ConcurrentQueue<string>();
 		var displayed = new ConcurrentQueue<string>();
-		using var indicator = new TcpPeer(ProgramRun.Indicator(commands));
+		using var indicator = new TcpPeer(ProgramRun.Indicator(new ConcurrentQueue<string>()));
 		using var display = new TcpPeer(ProgramRun.Display(displayed));
 		await using var run = new ProgramRun(indicator.Port, display.Port);
 		ProgramRun.WaitFor(() => string.Concat(displayed).Contains(ProgramRun.READING));
