@@ -190,7 +190,9 @@ namespace Core.Connections.Communications
         {
             if (!IsOpen)
             {
-                // A fresh socket is created each time, because Close disposes the previous one.
+                // A fresh socket is created each time, because a closed or dropped socket cannot be
+                // reconnected. The previous one is released first.
+                m_socket?.Close();
                 InitializeSocket();
                 m_socket.Connect(m_remoteEndpoint);
             }
@@ -326,6 +328,8 @@ namespace Core.Connections.Communications
             if (disposing)
             {
                 Close();
+                // Close skips a socket that never connected or whose peer dropped, so it is released here.
+                m_socket?.Close();
                 // Finalization is suppressed only on an explicit Dispose.
                 GC.SuppressFinalize(this);
             }

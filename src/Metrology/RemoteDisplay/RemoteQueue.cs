@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Core.Metrology.Data;
 
 namespace Core.Metrology.RemoteDisplay;
@@ -27,19 +28,19 @@ public class RemoteQueue : IRemoteQueue
 		var key = GetKey(indicatorId, scaleId);
 		// A display exists only after a snapshot for the same key has been sent at least once;
 		// before that, light changes are dropped.
-		if (m_displays.ContainsKey(key))
+		if (m_displays.TryGetValue(key, out var display))
 		{
 			switch (lightState)
 			{
 				case LightState.Red:
-					m_displays[key].SetRedLight();
+					display.SetRedLight();
 					break;
 				case LightState.Green:
-					m_displays[key].SetGreenLight();
+					display.SetGreenLight();
 					break;
 				case LightState.Off:
 				default:
-					m_displays[key].ClearLights();
+					display.ClearLights();
 					break;
 			}
 		}
@@ -148,7 +149,7 @@ public class RemoteQueue : IRemoteQueue
 				// On a failed create no display is stored, and the next tick retries creation.
 				if (display is not null)
 				{
-					m_displays.Add(key, display);
+					m_displays.TryAdd(key, display);
 				}
 			}
 
@@ -167,7 +168,7 @@ public class RemoteQueue : IRemoteQueue
 	private const int LOCK_TIMEOUT_MS = 50;
 	private readonly object m_cacheLock = new();
 	private readonly IDateTime m_dateTime;
-	private readonly Dictionary<string, IRemoteDisplay> m_displays = new();
+	private readonly ConcurrentDictionary<string, IRemoteDisplay> m_displays = new();
 	private readonly IRemoteDisplayFactory m_displayFactory;
 	private readonly ILogger<RemoteQueue> m_logger;
 	private readonly TimeSpan m_maxSnapshotAge;
