@@ -82,10 +82,10 @@ namespace Core.Connections.Communications
         {
             _ = Guard.Against.Null(command, nameof(command));
 
-            var waitDelayMilliseconds = TimeSpan.FromMilliseconds(400);
+            var waitDelay = TimeSpan.FromMilliseconds(400);
             const int characterDelay = 0;
             const bool removeEcho = true;
-            return GetNonTerminatedDataAsync(command, characterDelay, removeEcho, waitDelayMilliseconds, cancellationToken);
+            return GetNonTerminatedDataAsync(command, characterDelay, removeEcho, waitDelay, cancellationToken);
         }
 
         public string GetNonTerminatedData(string command, int characterDelay, bool removeEcho, TimeSpan waitDelay)
@@ -284,7 +284,7 @@ namespace Core.Connections.Communications
             {
                 if (IsOpen)
                 {
-                    var buffer = -1;
+                    var character = -1;
                     // The one-second limit keeps Read from blocking forever. The finally block
                     // restores 0, which means no timeout.
                     m_socket.ReceiveTimeout = 1000;
@@ -294,9 +294,9 @@ namespace Core.Connections.Communications
                     Thread.Sleep(50);
                     try
                     {
-                        // A timeout surfaces as IOException, which leaves buffer at -1 and the
+                        // A timeout surfaces as IOException, which leaves character at -1 and the
                         // result false. Characters read here are consumed and never passed on.
-                        buffer = sr.Read();
+                        character = sr.Read();
                     }
                     catch (IOException) { }
                     finally
@@ -304,7 +304,7 @@ namespace Core.Connections.Communications
                         m_socket.ReceiveTimeout = 0;
                     }
 
-                    return buffer != -1;
+                    return character != -1;
                 }
                 return false;
             }

@@ -70,23 +70,23 @@ namespace Core.Connections.Communications
                             }
 
 
-                            var inputBufferExists = inputBuffer.ToString();
+                            var bufferAsString = inputBuffer.ToString();
                             // When the echo is present, the first outgoingCommand.Length
                             // characters are skipped so a terminator inside the echo does not end
                             // the read early. This assumes the echo begins the buffer. For
                             // example, command "W\r" echoed back keeps the read going until the
                             // reply's own \r arrives.
-                            if (inputBufferExists.Contains(outgoingCommand))
+                            if (bufferAsString.Contains(outgoingCommand))
                             {
-                                var echoBuffer = inputBufferExists[outgoingCommand.Length..];
+                                var bufferAfterEcho = bufferAsString[outgoingCommand.Length..];
 
-                                if (m_terminators.Any(terminator => echoBuffer.Contains(terminator)))
+                                if (m_terminators.Any(terminator => bufferAfterEcho.Contains(terminator)))
                                 {
                                     m_receiveProcessStatus = ReceiveProcessStatus.Success;
                                     return;
                                 }
                             }
-                            else if (m_terminators.Any(terminator => inputBufferExists.Contains(terminator)))
+                            else if (m_terminators.Any(terminator => bufferAsString.Contains(terminator)))
                             {
                                 m_receiveProcessStatus = ReceiveProcessStatus.Success;
                                 return;
