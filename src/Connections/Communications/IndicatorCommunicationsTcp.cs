@@ -104,8 +104,7 @@ namespace Core.Connections.Communications
             receiveProcessor.Receiving += (_, e) => OnReceiving(e);
 
             // The read loop runs on the thread pool while this thread blocks for its result.
-            var task = Task.Run(() => WriteCommandToDevice(command, characterDelay, removeEcho, receiveProcessor));
-            return task.GetAwaiter().GetResult();
+            return Task.Run(() => WriteCommandToDevice(command, characterDelay, removeEcho, receiveProcessor)).GetAwaiter().GetResult();
         }
 
         public async Task<string> GetNonTerminatedDataAsync(string command, int characterDelay, bool removeEcho, TimeSpan waitDelay, CancellationToken cancellationToken = default)
@@ -154,8 +153,7 @@ namespace Core.Connections.Communications
                 using var stream = new NetworkStream(m_socket);
                 var receiveProcessor = new ResponseTimeoutTcpReceiveProcessor(responseTimeout, terminators, stream, Encoding);
                 receiveProcessor.Receiving += (_, e) => OnReceiving(e);
-                var task = Task.Run(() => WriteCommandToDevice(command, characterDelay, true, receiveProcessor));
-                return task.GetAwaiter().GetResult();
+                return Task.Run(() => WriteCommandToDevice(command, characterDelay, true, receiveProcessor)).GetAwaiter().GetResult();
             }
             catch (Exception)
             {
@@ -224,8 +222,7 @@ namespace Core.Connections.Communications
             // retried with the same command.
             do
             {
-                var task = Task.Run(() => WriteCommandToDevice(command, characterDelay, true, receiveProcessor));
-                var response = task.GetAwaiter().GetResult();
+                var response = Task.Run(() => WriteCommandToDevice(command, characterDelay, true, receiveProcessor)).GetAwaiter().GetResult();
                 // The reply has already had the echo stripped before OK is checked.
                 if (response.Contains("OK\r"))
                 {
@@ -407,7 +404,7 @@ namespace Core.Connections.Communications
                     // read.
                     break;
                 }
-            } while (returnValue.Length == 0 & outgoingCommandEchoed);
+            } while (returnValue.Length == 0 && outgoingCommandEchoed);
             return returnValue;
         }
         private void InitializeSocket()

@@ -78,7 +78,7 @@ public class RemoteQueue : IRemoteQueue
 			try
 			{
 				var key = GetKey(snapshot);
-				if (m_snapshotCache.ContainsKey(GetKey(snapshot)))
+				if (m_snapshotCache.ContainsKey(key))
 				{
 					m_snapshotCache[key] = snapshot;
 				}
