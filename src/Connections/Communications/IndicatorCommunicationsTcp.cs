@@ -325,7 +325,8 @@ namespace Core.Connections.Communications
             if (disposing)
             {
                 Close();
-                // Close skips a socket that never connected or whose peer dropped, so it is released here.
+                // Close skips a socket that never connected or whose peer dropped, so it is released
+                // here.
                 m_socket?.Close();
                 // Finalization is suppressed only on an explicit Dispose.
                 GC.SuppressFinalize(this);
